@@ -55,7 +55,7 @@ namespace BrisaRel
             {
                 // First and All carry 1 as their number.
                 Choice = new ExcelSheetChoice(
-                    AllRadio.IsChecked == true ? ExcelSheetMode.AllSheets : ExcelSheetMode.FirstSheet, 1);
+                    AllRadio.IsChecked == true ? ExcelSheetMode.All : ExcelSheetMode.First, 1);
             }
             // Choice is only set on this path; after Cancel it stays null.
             DialogResult = true;

@@ -22,9 +22,10 @@ namespace BrisaRel
         {
             if (args.Length == 0) return RunSettings();
 
-            // "allusers" is only honoured as the second of exactly two arguments; any other second
-            // argument stops install and uninstall from matching.
-            var allUsers = args.Length == 2 && IsSwitch(args[1], "allusers");
+            // "allusers" (or "/allusers") is only honoured as the second of exactly two arguments;
+            // any other second argument stops install and uninstall from matching.
+            var allUsers = args.Length == 2 && (IsSwitch(args[1], "allusers")
+                                                || string.Equals(args[1], "allusers", StringComparison.OrdinalIgnoreCase));
             if ((args.Length == 1 || allUsers) && IsSwitch(args[0], "install"))
                 return RunSilently(() => ShellIntegration.Install(allUsers));
             if ((args.Length == 1 || allUsers) && IsSwitch(args[0], "uninstall"))

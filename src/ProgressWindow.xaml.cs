@@ -108,7 +108,7 @@ namespace BrisaRel
                 var item = new ConversionItem(path);
                 bool combining = _mode == BatchMode.Combine;
 
-                if (item.Kind == FileKind.None)
+                if (item.Kind == FileKind.Unsupported)
                     item.SetState(ItemState.Skipped, combining ? "not a Word, Excel, PowerPoint or PDF file" : "not a Word, Excel or PowerPoint file");
                 else if (item.Kind == FileKind.Pdf && !combining)
                     item.SetState(ItemState.Skipped, "already a PDF");
