@@ -135,7 +135,7 @@ namespace BrisaRel
         {
             // A "help://topic" link moves to another article, anything else is ignored.
             if (e.Uri != null && e.Uri.IsAbsoluteUri && e.Uri.Scheme == "help")
-                Select(e.Uri.AbsolutePath);
+                Select(e.Uri.Host);
             // Marked handled for every link, so the reader never navigates anywhere by itself.
             e.Handled = true;
         }
