@@ -22,10 +22,9 @@ namespace BrisaRel
         {
             if (args.Length == 0) return RunSettings();
 
-            // "allusers" (or "/allusers") is only honoured as the second of exactly two arguments;
-            // any other second argument stops install and uninstall from matching.
-            var allUsers = args.Length == 2 && (IsSwitch(args[1], "allusers")
-                                                || string.Equals(args[1], "allusers", StringComparison.OrdinalIgnoreCase));
+            // "allusers" is only honoured as the second of exactly two arguments; any other second
+            // argument stops install and uninstall from matching.
+            var allUsers = args.Length == 2 && IsSwitch(args[1], "allusers");
             if ((args.Length == 1 || allUsers) && IsSwitch(args[0], "install"))
                 return RunSilently(() => ShellIntegration.Install(allUsers));
             if ((args.Length == 1 || allUsers) && IsSwitch(args[0], "uninstall"))
