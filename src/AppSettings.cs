@@ -21,7 +21,7 @@ namespace BrisaRel
         public ExistingFileAction ExistingFile;
 
         public ExcelSheetMode ExcelMode;                      // What to do with each workbook's sheet(s).
-        public int ExcelSheetNumber = 2;                      // Which worksheet when only one is taken.
+        public int ExcelSheetNumber = 1;                      // Which worksheet when only one is taken.
         public int PowerPointOutputType = 1;
         public bool PowerPointHiddenSlides;
         public PdfMethod PdfMethod;

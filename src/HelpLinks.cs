@@ -83,6 +83,8 @@ namespace BrisaRel
                 // open for a moment.
                 if (_viewer != null && !_viewer.HasExited)
                     _viewer.CloseMainWindow();
+                _viewer?.Dispose();
+                _viewer = null;
                 // Runs this same program directly; a null topic gives "/help " and then the first
                 // article.
                 _viewer = Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location,

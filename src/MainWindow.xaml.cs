@@ -86,12 +86,12 @@ namespace BrisaRel
                         : ExcelAllRadio.IsChecked == true ? ExcelSheetMode.All
                         : ExcelSheetMode.Ask;
             // A bad or missing number only blocks saving in Nth mode. In other modes it is stored
-            // as 2, e.g. "abc" with All sheets saves 2.
+            // as 1, e.g. "abc" with All sheets saves 1.
             if (!int.TryParse(ExcelNumberBox.Text.Trim(), out s.ExcelSheetNumber) || s.ExcelSheetNumber < 1)
             {
                 if (s.ExcelMode == ExcelSheetMode.Nth)
                     return Invalid("Enter a sheet number of 1 or higher.", ExcelNumberBox);
-                s.ExcelSheetNumber = 2;
+                s.ExcelSheetNumber = 1;
             }
 
             // Display always selects an item, so SelectedItem holds one of the tagged items.

@@ -455,7 +455,7 @@ namespace BrisaRel
         {
             // Any kind other than Word or Excel clears the PowerPoint instance.
             if (kind == FileKind.Word) _word = null;
-            else if (kind == FileKind.Excel) _excel = null;
+            else if (kind == FileKind.Excel) { _excel = null; _excelPrinterSelected = false; }
             else _powerPoint = null;
         }
 

@@ -38,6 +38,7 @@ namespace BrisaRel.Tests
         public void LoadFallsBackOnValuesItCannotUse()
         {
             Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
+            Assert.Equal(1, AppSettings.Load().ExcelSheetNumber);                   // first run: the first sheet
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath))
             {
                 key.SetValue("OutputLocation", "Desktop");                          // no such member
