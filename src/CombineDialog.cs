@@ -84,7 +84,7 @@ namespace BrisaRel
                 Title = "Add files to combine",
                 Multiselect = true,
                 Filter = "Word, Excel, PowerPoint and PDF files|"
-                    + Pattern(FileTypes.OfficeExtensions.Concat(new[] { ".pdf" }))
+                    + Pattern(FileTypes.OfficeExtensions.Concat(new[] { FileTypes.PdfExtension }))
                     + "|Word documents|" + Pattern(FileTypes.ExtensionsOf(FileKind.Word))
                     + "|Excel workbooks|" + Pattern(FileTypes.ExtensionsOf(FileKind.Excel))
                     + "|PowerPoint presentations|" + Pattern(FileTypes.ExtensionsOf(FileKind.PowerPoint))

@@ -38,13 +38,13 @@ namespace BrisaRel
         // Created on demand and kept — one headless instance per kind, reused for every conversion.
         private dynamic _word, _excel, _powerPoint;
         private bool _excelPrinterSelected;
-        private string _excelPrinterName = "Microsoft Print to PDF";
+        private string _excelPrinterName = Printers.PdfPrinter;
 
         public OfficeConverter(AppSettings settings)
         {
             _settings = settings;
             _defaultPrinter = Printers.GetDefault();
-            _hasPdfPrinter = Printers.Exists("Microsoft Print to PDF");
+            _hasPdfPrinter = Printers.Exists(Printers.PdfPrinter);
 
             if (Printing && !_hasPdfPrinter)
                 throw new ConversionException(
@@ -143,7 +143,7 @@ namespace BrisaRel
                 if (_hasPdfPrinter)
                 {
                     // Select the PDF printer in this instance; DoNotSetAsSysDefault leaves the system default alone.
-                    _word.WordBasic.FilePrintSetup(Printer: "Microsoft Print to PDF", DoNotSetAsSysDefault: 1);
+                    _word.WordBasic.FilePrintSetup(Printer: Printers.PdfPrinter, DoNotSetAsSysDefault: 1);
                     // Selecting a printer in Word can still change the system default, so the
                     // user's default is put back straight away.
                     RestoreDefaultPrinter();
@@ -264,11 +264,11 @@ namespace BrisaRel
             {
                 _excel.ActivePrinter = _excelPrinterName;
             }
-            catch (COMException) when (_excelPrinterName == "Microsoft Print to PDF" &&
-                                       Printers.ExcelNameWithPort("Microsoft Print to PDF") != null)
+            catch (COMException) when (_excelPrinterName == Printers.PdfPrinter &&
+                                       Printers.ExcelNameWithPort(Printers.PdfPrinter) != null)
             {
                 // Some drivers reject being named without their port (see Printers.ExcelNameWithPort).
-                _excelPrinterName = Printers.ExcelNameWithPort("Microsoft Print to PDF");
+                _excelPrinterName = Printers.ExcelNameWithPort(Printers.PdfPrinter);
                 TrySet(() => _excel.ActivePrinter = _excelPrinterName);
             }
         }
@@ -292,10 +292,10 @@ namespace BrisaRel
                     target.PrintOut(Copies: 1, Preview: false, ActivePrinter: _excelPrinterName,
                         PrintToFile: true, PrToFileName: pdf);
                 }
-                catch (COMException) when (_excelPrinterName == "Microsoft Print to PDF" &&
-                                           Printers.ExcelNameWithPort("Microsoft Print to PDF") != null)
+                catch (COMException) when (_excelPrinterName == Printers.PdfPrinter &&
+                                           Printers.ExcelNameWithPort(Printers.PdfPrinter) != null)
                 {
-                    _excelPrinterName = Printers.ExcelNameWithPort("Microsoft Print to PDF");
+                    _excelPrinterName = Printers.ExcelNameWithPort(Printers.PdfPrinter);
                     target.PrintOut(Copies: 1, Preview: false, ActivePrinter: _excelPrinterName,
                         PrintToFile: true, PrToFileName: pdf);
                 }
@@ -410,7 +410,7 @@ namespace BrisaRel
                 {
                     // Background must be off so that PrintOut returns only once the job has been handed over.
                     options.PrintInBackground = MsoFalse;
-                    options.ActivePrinter = "Microsoft Print to PDF";
+                    options.ActivePrinter = Printers.PdfPrinter;
                     options.RangeType = 1;   // print all slides
                     options.OutputType = _settings.PowerPointOutputType;
                     options.PrintHiddenSlides = handout;

@@ -23,9 +23,9 @@ namespace BrisaRel
             // A second group for PDFs alone: combining PDFs into one and pulling
             // pages out of one.
             new Verb { Key = "Selnoren2CombinePdf", Text = Brand.CombineCommand, Switch = "/combine",
-                       Extensions = new[] { ".pdf" }, FirstOfGroup = true },
+                       Extensions = new[] { FileTypes.PdfExtension }, FirstOfGroup = true },
             new Verb { Key = "Selnoren3Extract", Text = Brand.ExtractCommand, Switch = "/extract",
-                       Extensions = new[] { ".pdf" }, OneFileOnly = true, LastOfGroup = true },
+                       Extensions = new[] { FileTypes.PdfExtension }, OneFileOnly = true, LastOfGroup = true },
         };
 
         /// <summary>
