@@ -17,17 +17,16 @@ namespace BrisaRel
         {
             InitializeComponent();
 
-            Title = "About Selnoren PDF Toolkit";
-            ProductText.Text = "Selnoren PDF Toolkit";
+            Title = "About " + Brand.Product;
+            ProductText.Text = Brand.Product;
             // Three fields only: major, minor and build, without the revision.
             VersionText.Text = "Version " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
-            SummaryText.Text = "Converts Word, Excel and PowerPoint files to PDF,"
-                + " combines files into one PDF and extracts pages from PDFs, straight from the right-click menu.";
+            SummaryText.Text = Brand.Summary;
             DeveloperText.Text = "Developed by Sam Porter";
             EmailLink.Inlines.Add("support@mail.example");
             // The subject is escaped so that its spaces are valid in the mail link.
             EmailLink.NavigateUri = new Uri("mailto:support@mail.example?subject="
-                + Uri.EscapeDataString("Selnoren PDF Toolkit"));
+                + Uri.EscapeDataString(Brand.Product));
         }
 
         private void Mail_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -43,7 +43,7 @@ namespace BrisaRel
             Action<IEnumerable<string>> addFiles)
         {
             InitializeComponent();
-            Title = "Selnoren Combine files to PDF";
+            Title = Brand.CombineCommand;
             _addFiles = addFiles;
 
             FileList.ItemsSource = _rows;

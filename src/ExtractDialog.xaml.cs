@@ -38,7 +38,7 @@ namespace BrisaRel
         internal ExtractDialog(string source, PdfExtractor pdf)
         {
             InitializeComponent();
-            Title = "Selnoren Extract pages from PDF";
+            Title = Brand.ExtractCommand;
             _source = source;
             _pdf = pdf;
             PromptText.Text = System.IO.Path.GetFileName(source) + " has "

@@ -92,7 +92,7 @@ namespace BrisaRel
             }
             catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
             {
-                MessageBox.Show("Help could not be opened: " + ex.Message, "Selnoren PDF Toolkit",
+                MessageBox.Show("Help could not be opened: " + ex.Message, Brand.Product,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
@@ -100,7 +100,7 @@ namespace BrisaRel
         internal HelpWindow(string topic)
         {
             InitializeComponent();
-            Title = "Selnoren PDF Toolkit Help";
+            Title = Brand.Product + " Help";
             TopicList.ItemsSource = Topics;
             Reader.AddHandler(Hyperlink.RequestNavigateEvent, new RequestNavigateEventHandler(Link_RequestNavigate));
             Select(topic);

@@ -61,7 +61,7 @@ namespace BrisaRel
             {
                 using (var combined = new PdfDocument())
                 {
-                    combined.Info.Creator = "Selnoren PDF Toolkit";
+                    combined.Info.Creator = Brand.Product;
                     PdfShrinker.KeepPagesAsPrinted(combined);
 
                     for (int i = 0; i < parts.Count; i++)
@@ -127,7 +127,7 @@ namespace BrisaRel
         {
             using (var extracted = new PdfDocument())
             {
-                extracted.Info.Creator = "Selnoren PDF Toolkit";
+                extracted.Info.Creator = Brand.Product;
                 extracted.Version = _source.Version;   // Same PDF version as the source.
                 PdfShrinker.KeepPagesAsPrinted(extracted);
                 // Page numbers are 1-based and taken in the order given, as PageList.Parse

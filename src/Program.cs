@@ -139,6 +139,6 @@ namespace BrisaRel
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void ShowError(string message) =>
-            MessageBox.Show(message, "Selnoren PDF Toolkit", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(message, Brand.Product, MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 }

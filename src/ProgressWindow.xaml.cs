@@ -48,7 +48,7 @@ namespace BrisaRel
             InitializeComponent();
 
             _mode = mode;
-            Title = mode == BatchMode.Combine ? "Selnoren Combine files to PDF" : "Selnoren Convert each file to PDF";
+            Title = mode == BatchMode.Combine ? Brand.CombineCommand : Brand.ConvertCommand;
             Links.Topic = mode == BatchMode.Combine ? "combine" : "convert";
             FileList.ItemsSource = _items;
 
