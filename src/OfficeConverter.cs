@@ -387,9 +387,8 @@ namespace BrisaRel
                     throw new ConversionException("The presentation has no slides.");
 
                 var options = pres.PrintOptions;
-                // The setting is applied to both paths as the hidden-slides flag, despite the
-                // variable name.
-                int handout = _settings.PowerPointHiddenSlides ? MsoTrue : MsoFalse;
+                // The setting is applied to both paths as the hidden-slides flag.
+                int hiddenSlides = _settings.PowerPointHiddenSlides ? MsoTrue : MsoFalse;
 
                 if (!Printing)
                 {
@@ -402,7 +401,7 @@ namespace BrisaRel
                         FrameSlides: (int)options.FrameSlides,
                         HandoutOrder: (int)options.HandoutOrder,
                         OutputType: _settings.PowerPointOutputType,
-                        PrintHiddenSlides: handout,
+                        PrintHiddenSlides: hiddenSlides,
                         PrintRange: range,
                         RangeType: 1);   // ppPrintAll
                 }
@@ -413,7 +412,7 @@ namespace BrisaRel
                     options.ActivePrinter = Printers.PdfPrinter;
                     options.RangeType = 1;   // print all slides
                     options.OutputType = _settings.PowerPointOutputType;
-                    options.PrintHiddenSlides = handout;
+                    options.PrintHiddenSlides = hiddenSlides;
                     pres.PrintOut(PrintToFile: pdf, Copies: 1);
                 }
             }

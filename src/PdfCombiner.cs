@@ -56,7 +56,7 @@ namespace BrisaRel
             // Indexed like parts; titles needs at least as many entries.
             var counts = new int[parts.Count];
             // Imported pages still draw on their sources, so those stay open until the save.
-            var passed = new List<PdfDocument>();
+            var sources = new List<PdfDocument>();
             try
             {
                 using (var combined = new PdfDocument())
@@ -67,7 +67,7 @@ namespace BrisaRel
                     for (int i = 0; i < parts.Count; i++)
                     {
                         PdfDocument doc = PdfReader.Open(parts[i], PdfDocumentOpenMode.Import);
-                        passed.Add(doc);
+                        sources.Add(doc);
                         // The result takes the highest version among the inputs.
                         if (doc.Version > combined.Version) combined.Version = doc.Version;
 
@@ -90,7 +90,7 @@ namespace BrisaRel
             }
             finally     // Only once the combined file has been saved are the sources closed.
             {
-                foreach (PdfDocument doc in passed) doc.Dispose();
+                foreach (PdfDocument doc in sources) doc.Dispose();
             }
             return counts;
         }
