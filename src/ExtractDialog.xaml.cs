@@ -41,7 +41,7 @@ namespace BrisaRel
             Title = Brand.ExtractCommand;
             _source = source;
             _pdf = pdf;
-            PromptText.Text = System.IO.Path.GetFileName(source) + " has "
+            PromptText.Text = Path.GetFileName(source) + " has "
                               + Count(pdf.PageCount) + ".";
             FolderBox.Text = _settings.FolderFor(source);
 
@@ -146,8 +146,7 @@ namespace BrisaRel
         private void SetWorking(bool working)
         {
             _working = working;
-            bool idle = !working;
-            PagesGroup.IsEnabled = OutputGroup.IsEnabled = ExtractButton.IsEnabled = CloseButton.IsEnabled = idle;
+            PagesGroup.IsEnabled = OutputGroup.IsEnabled = ExtractButton.IsEnabled = CloseButton.IsEnabled = !working;
             if (working)
             {
                 // Pointing this at the file that was there before would keep the button saying where the

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace BrisaRel
@@ -8,10 +9,10 @@ namespace BrisaRel
     internal interface IOleMessageFilter
     {
         [PreserveSig]
-        int HandleInComingCall(int callType, nint taskCaller, int tickCount, nint interfaceInfo);
+        int HandleInComingCall(int callType, IntPtr taskCaller, int tickCount, IntPtr interfaceInfo);
         [PreserveSig]
-        int RetryRejectedCall(nint taskCallee, int tickCount, int rejectType);
+        int RetryRejectedCall(IntPtr taskCallee, int tickCount, int rejectType);
         [PreserveSig]
-        int MessagePending(nint taskCallee, int tickCount, int pendingType);
+        int MessagePending(IntPtr taskCallee, int tickCount, int pendingType);
     }
 }

@@ -67,7 +67,7 @@ namespace BrisaRel
             {
                 // The mutex name includes the mode, so a combine batch and a convert batch each
                 // get their own host and never merge their files.
-                using (var host = new Mutex(true, "Local\\BrisaRel.Host." + mode.ToString(), out var first))
+                using (var host = new Mutex(true, "Local\\BrisaRel.Host." + mode, out var first))
                 {
                     try
                     {
